@@ -125,8 +125,7 @@ namespace OblaLio.Avi.Tests
             Assert.Equal(new[] { 100, 60, 24 }, new[] { Field(avi, "strf", 4), Field(avi, "strf", 8), Field(avi, "strf", 12) >> 16 });
 
             // The first stored row is the control's bottom row: red, stored as blue, green, red.
-            int pixel = Field(avi, "00db", 50 * 3);
-            Assert.True((pixel & 0xFFFFFF) == 0xFF0000, "bottom row pixel " + pixel.ToString("X"));
+            Assert.Equal(0xFF0000, Field(avi, "00db", 50 * 3) & 0xFFFFFF);
         }
 
         [Fact]
