@@ -93,12 +93,12 @@ namespace OblaLio.Avi
         /// <param name="mainform">The main form of the OblaLio window (or whatever window your application resides on)</param>
         public void Initialize(Control mainform)
         {
-            // AVIFileInit runs only once per process because the flag is static. Note that a
-            // failed OpenAvi or a CloseAvi calls AVIFileExit while the flag stays set.
+            // Each controller keeps its main form. The rest runs only once per process because
+            // the flag is static; each OpenAvi adds its own AVIFileInit for its AVIFileExit.
+            mainForm = mainform;
+
             if (!initialized)
             {
-                mainForm = mainform;
-
                 UnsafeNativeMethods.AVIFileInit();
 
                 // Windows builds before 6.0.5243 do not include the cursor in the screen copy, so
@@ -307,16 +307,19 @@ namespace OblaLio.Avi
                 if (File.Exists(fileName))
                     File.Delete(fileName);
 
+                // Matched by the AVIFileExit below on failure, or in CloseAvi.
+                UnsafeNativeMethods.AVIFileInit();
+
                 if (UnsafeNativeMethods.AVIFileOpen(out aviFile, fileName, UnsafeNativeMethods.OF.OF_WRITE | UnsafeNativeMethods.OF.OF_CREATE, 0) == 0)
                 {
                     success = OpenStream(fccHandler, options);
                 }
 
-                // When the file open fails, aviFile is released even though the open did not set
-                // it to a valid handle.
+                // When the file open fails, aviFile holds no handle and is not released.
                 if (!success)
                 {
-                    UnsafeNativeMethods.AVIFileRelease(aviFile);
+                    if (aviFile != IntPtr.Zero)
+                        UnsafeNativeMethods.AVIFileRelease(aviFile);
                     UnsafeNativeMethods.AVIFileExit();
                     aviFile = IntPtr.Zero;
                 }

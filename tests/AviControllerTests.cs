@@ -12,7 +12,7 @@ using Xunit;
 namespace OblaLio.Avi.Tests
 {
     /// <summary>
-    /// The jobs of AviController, run in order on one form: Initialize takes effect once a process.
+    /// The jobs of AviController, run on one form: Initialize's static part runs once a process.
     /// </summary>
     public class AviControllerTests : IClassFixture<AviControllerTests.Ui>, IDisposable
     {
@@ -147,6 +147,23 @@ namespace OblaLio.Avi.Tests
         }
 
         [Fact]
+        public void ApplicationModeRecordsTheMainFormFromASecondController()
+        {
+            Size size = ui.Run(() =>
+            {
+                AviController second = new AviController();
+                second.Initialize(ui.Form);
+                Assert.True(second.OpenAvi(file, false, Record.Application, null, 10, 1.0d, 32, 0, IntPtr.Zero));
+                Assert.True(second.TryAddFrame(null));
+                second.CloseAvi();
+                return ui.Form.Size;
+            });
+            byte[] avi = File.ReadAllBytes(file);
+
+            Assert.Equal(size, new Size(Field(avi, "avih", 32), Field(avi, "avih", 36)));
+        }
+
+        [Fact]
         public void SkipNextFrameDropsOneFrameUnlessIgnored()
         {
             int[] counts = ui.Run(() =>
@@ -207,10 +224,13 @@ namespace OblaLio.Avi.Tests
                 controller.OpenAvi(file, false, Record.Scene, ui.Scene, 10, 32);
                 bool open = controller.IsOpen;
                 bool closed = controller.CloseAvi();
-                return new[] { open, closed, controller.IsOpen, controller.CloseAvi(), controller.TryAddFrame(ui.Scene) };
+                bool[] again = new[] { controller.IsOpen, controller.CloseAvi(), controller.TryAddFrame(ui.Scene) };
+                bool reopened = controller.OpenAvi(file, false, Record.Scene, ui.Scene, 10, 32) && controller.CloseAvi();
+                bool missingFolder = controller.OpenAvi(Path.Combine(file + ".missing", "demo.avi"), false, Record.Scene, ui.Scene, 10, 32);
+                return new[] { open, closed, again[0], again[1], again[2], reopened, missingFolder, controller.IsOpen };
             });
 
-            Assert.Equal(new[] { true, true, false, false, false }, results);
+            Assert.Equal(new[] { true, true, false, false, false, true, false, false }, results);
         }
 
         [Fact]

@@ -182,18 +182,26 @@ static long movi_start(const AviFile *avi)
     return 12 + 12 + 8 + 56 + 12 + 8 + 56 + 8 + ((avi->formatSize + 1) & ~1u) + 12;
 }
 
+/* AVIFileInit and AVIFileExit count up and down; files open only while the count is above 0. */
+static int initCount;
+
 void AVIFileInit(void)
 {
+    initCount++;
 }
 
 void AVIFileExit(void)
 {
+    initCount--;
 }
 
 int32_t AVIFileOpenA(AviFile **ppfile, const char *szFile, uint32_t mode, void *handler)
 {
-    FILE *file = fopen(szFile, "w+b");
+    FILE *file;
     *ppfile = NULL;
+    if (initCount <= 0)
+        return (int32_t)0x800401F0u; /* CO_E_NOTINITIALIZED */
+    file = fopen(szFile, "w+b");
     if (!file)
         return (int32_t)0x80044067u; /* AVIERR_FILEOPEN */
     *ppfile = calloc(1, sizeof **ppfile);
@@ -323,10 +331,9 @@ static void finish(AviFile *avi)
     free(header);
 }
 
+/* Like Windows' own, it does not check for a null handle. */
 int32_t AVIFileRelease(AviFile *avi)
 {
-    if (!avi)
-        return 0;
     if (avi->hasStream)
         finish(avi);
     fclose(avi->file);
