@@ -224,10 +224,9 @@ namespace OblaLio.Avi.Tests
                 controller.OpenAvi(file, false, Record.Scene, ui.Scene, 10, 32);
                 bool open = controller.IsOpen;
                 bool closed = controller.CloseAvi();
-                bool[] again = new[] { controller.IsOpen, controller.CloseAvi(), controller.TryAddFrame(ui.Scene) };
-                bool reopened = controller.OpenAvi(file, false, Record.Scene, ui.Scene, 10, 32) && controller.CloseAvi();
-                bool missingFolder = controller.OpenAvi(Path.Combine(file + ".missing", "demo.avi"), false, Record.Scene, ui.Scene, 10, 32);
-                return new[] { open, closed, again[0], again[1], again[2], reopened, missingFolder, controller.IsOpen };
+                return new[] { open, closed, controller.IsOpen, controller.CloseAvi(), controller.TryAddFrame(ui.Scene),
+                    controller.OpenAvi(file, false, Record.Scene, ui.Scene, 10, 32) && controller.CloseAvi(),
+                    controller.OpenAvi(Path.Combine(file + ".missing", "demo.avi"), false, Record.Scene, ui.Scene, 10, 32), controller.IsOpen };
             });
 
             Assert.Equal(new[] { true, true, false, false, false, true, false, false }, results);
