@@ -268,9 +268,9 @@ namespace OblaLio.Avi
                 }
                 else
                 {
-                    Control bounds = recordMode == Record.Application ? mainForm : control;
-                    imageWidth = bounds.Width;
-                    imageHeight = bounds.Height;
+                    Control window = recordMode == Record.Application ? mainForm : control;
+                    imageWidth = window.Width;
+                    imageHeight = window.Height;
                 }
 
                 // Rounds to the nearest pixel. For example, 641 at a scale of 0.5 gives 320.5 plus
@@ -613,9 +613,9 @@ namespace OblaLio.Avi
                 }
                 else
                 {
-                    Control bounds = recordMode == Record.Application ? mainForm : scene;
+                    Control window = recordMode == Record.Application ? mainForm : scene;
                     UnsafeNativeMethods.RECT rect = new UnsafeNativeMethods.RECT();
-                    UnsafeNativeMethods.GetWindowRect(bounds.Handle, ref rect);
+                    UnsafeNativeMethods.GetWindowRect(window.Handle, ref rect);
                     origin = new Point(rect.left, rect.top);
                 }
 
