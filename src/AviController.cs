@@ -275,8 +275,8 @@ namespace OblaLio.Avi
 
                 // Rounds to the nearest pixel. For example, 641 at a scale of 0.5 gives 320.5 plus
                 // 0.5, which truncates to 321.
-                frameWidth = (int)(((imageWidth) * frameScale) + 0.5d);
-                frameHeight = (int)(((imageHeight) * frameScale) + 0.5d);
+                frameWidth = (int)((imageWidth * frameScale) + 0.5d);
+                frameHeight = (int)((imageHeight * frameScale) + 0.5d);
                 imageRect = new Rectangle(0, 0, imageWidth, imageHeight);
                 frameRect = new Rectangle(0, 0, frameWidth, frameHeight);
 
