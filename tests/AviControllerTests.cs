@@ -12,7 +12,7 @@ using Xunit;
 namespace OblaLio.Avi.Tests
 {
     /// <summary>
-    /// The jobs of AviController, run on one form: Initialize's static part runs once a process.
+    /// What AviController does, run on one form: Initialize's static part runs once a process.
     /// </summary>
     public class AviControllerTests : IClassFixture<AviControllerTests.Ui>, IDisposable
     {
