@@ -315,7 +315,8 @@ namespace OblaLio.Avi
                     success = OpenStream(fccHandler, options);
                 }
 
-                // When the file open fails, aviFile holds no handle and is not released.
+                // A failed AVIFileOpen leaves aviFile without a handle, so only an opened file is
+                // released.
                 if (!success)
                 {
                     if (aviFile != IntPtr.Zero)
